@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -33,7 +34,7 @@ public class LoudnessMeterTests
     public void TruePeakFindsThePeakBetweenSamples()
     {
         // A quarter of the sample rate at 45 degrees: every sample is ±0.354 (-9.0 dBFS), the wave peaks at 0.5.
-        float[] samples = TestWav.Sine(12000, 0.5, 1, phase: System.Math.PI / 4);
+        float[] samples = TestWav.Sine(12000, 0.5, 1, phase: Math.PI / 4);
         Assert.Equal(-6.0, LoudnessMeter.Measure(samples, 48000, 2).TruePeakDbtp, 0.5);
     }
 
@@ -42,7 +43,7 @@ public class LoudnessMeterTests
     [Fact]
     public void LoudnessRangeSpansTwoLevels10DbApart()
     {
-        float[] samples = Concat(TestWav.Sine(997, 0.1, 10), TestWav.Sine(997, 0.1 / System.Math.Sqrt(10), 10));
+        float[] samples = Concat(TestWav.Sine(997, 0.1, 10), TestWav.Sine(997, 0.1 / Math.Sqrt(10), 10));
         Assert.Equal(10.0, LoudnessMeter.Measure(samples, 48000, 2).Lra, 1.0);
     }
 
