@@ -6,12 +6,12 @@ namespace MediaAudioAnalyzer.Tests;
 // Test signals: sines as interleaved samples, and canonical RIFF/WAVE files of them.
 internal static class TestWav
 {
-    public static float[] Sine(double frequency, double amplitude, double seconds, int channels = 2,
-        int sampleRate = 48000, double phase = 0.0)
+    // At 48 kHz.
+    public static float[] Sine(double frequency, double amplitude, double seconds, int channels = 2, double phase = 0.0)
     {
-        var samples = new float[(int)(seconds * sampleRate) * channels];
+        var samples = new float[(int)(seconds * 48000) * channels];
         for (int i = 0; i < samples.Length; i++)
-            samples[i] = (float)(amplitude * Math.Sin(2 * Math.PI * frequency * (i / channels) / sampleRate + phase));
+            samples[i] = (float)(amplitude * Math.Sin(2 * Math.PI * frequency * (i / channels) / 48000 + phase));
         return samples;
     }
 
