@@ -42,11 +42,11 @@ public static partial class LoudnessMeter
             channelData[ch] = null!;
         });
 
-        double truePeakDbtp = 0.0;
+        double truePeak = 0.0;
         for (int ch = 0; ch < channels; ch++)
-            if (perChannelPeak[ch] > truePeakDbtp) truePeakDbtp = perChannelPeak[ch];
+            if (perChannelPeak[ch] > truePeak) truePeak = perChannelPeak[ch];
 
-        double truePeakDbfs = truePeakDbtp > 0.0 ? 20.0 * Math.Log10(truePeakDbtp) : double.NegativeInfinity;
+        double truePeakDbtp = truePeak > 0.0 ? 20.0 * Math.Log10(truePeak) : double.NegativeInfinity;
 
         // 4. Standard ITU-R BS.1770 / EBU R 128 speaker weights per channel position
         double[] chWeights = GetChannelWeights(channels);
@@ -59,7 +59,7 @@ public static partial class LoudnessMeter
         // 6. Calculate Loudness Range (LRA)
         double lra = CalculateLra(cumSumSq, totalSamplesPerChannel, sampleRate, chWeights);
 
-        return new LoudnessResult(integratedLufs, truePeakDbfs, lra);
+        return new LoudnessResult(integratedLufs, truePeakDbtp, lra);
     }
 
     private static double[] BuildCumulativeSumOfSquares(float[] kWeighted)
