@@ -51,13 +51,12 @@ public static class LibavDecoder
         var output = new SampleBuffer((int)Math.Min((long)(estFrames * channels * 1.25), 1073741823L));
 
         using Frame frame = new();
-        int targetStreamIndex = audioStream.Index;
 
-        foreach (Packet packet in format.ReadPackets(new[] { targetStreamIndex }))
+        foreach (Packet packet in format.ReadPackets(new[] { audioIndex }))
         {
             ct.ThrowIfCancellationRequested();
 
-            if (packet.StreamIndex != targetStreamIndex)
+            if (packet.StreamIndex != audioIndex)
                 continue;
 
             // ReSharper disable once LoopCanBeConvertedToQuery
