@@ -173,14 +173,14 @@ public static partial class LoudnessMeter
         for (int ch = 0; ch < nChannels; ch++)
             preLoudness += weights[ch] * preSums[ch] / absGated.Count;
 
-        double preLufs = preLoudness > 0.0
+        double relativeGateLufs = preLoudness > 0.0
             ? -0.691 + 10.0 * Math.Log10(preLoudness) - 10.0 // relative gate: Lpre - 10 LU
             : double.NegativeInfinity;
 
         // Pass 2: relative gate
         var gated = new List<int>();
         foreach (int idx in absGated)
-            if (blockLufs[idx] > preLufs) gated.Add(idx);
+            if (blockLufs[idx] > relativeGateLufs) gated.Add(idx);
 
         if (gated.Count == 0) return double.NegativeInfinity;
 
