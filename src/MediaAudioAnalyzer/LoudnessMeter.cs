@@ -48,15 +48,15 @@ public static partial class LoudnessMeter
 
         double truePeakDbtp = truePeak > 0.0 ? 20.0 * Math.Log10(truePeak) : double.NegativeInfinity;
 
-        // 4. Standard ITU-R BS.1770 / EBU R 128 speaker weights per channel position
+        // 3. Standard ITU-R BS.1770 / EBU R 128 speaker weights per channel position
         double[] chWeights = GetChannelWeights(channels);
         int totalSamplesPerChannel = cumSumSq[0].Length - 1;
 
-        // 5. Gated integrated loudness
+        // 4. Gated integrated loudness
         double integratedLufs = CalculateIntegratedLoudness(cumSumSq,
             totalSamplesPerChannel, sampleRate, chWeights);
 
-        // 6. Calculate Loudness Range (LRA)
+        // 5. Calculate Loudness Range (LRA)
         double lra = CalculateLra(cumSumSq, totalSamplesPerChannel, sampleRate, chWeights);
 
         return new LoudnessResult(integratedLufs, truePeakDbtp, lra);
